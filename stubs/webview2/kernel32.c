@@ -29,3 +29,6 @@ void *LoadLibraryEx(const uint16_t *name, void *file, uint32_t flags)
     if (!handle) errno = ENOENT;
     return handle;
 }
+
+/* With CharSet.Unicode the runtime looks for the W-suffixed name first. */
+void *LoadLibraryExW(const uint16_t *name, void *file, uint32_t flags) { return LoadLibraryEx(name, file, flags); }
