@@ -61,10 +61,9 @@ public static class SetupTools
     private static string NewestClient() {
         if (!Directory.Exists(CacheRoot)) return null;
         Version version;
-        return Directory.GetDirectories(CacheRoot).Select(Path.GetFileName)
-            .Where(name => Version.TryParse(name, out version) && File.Exists(Path.Combine(CacheRoot, name, "SKDesk-" + name + "-x64-portable.exe")))
-            .OrderByDescending(Version.Parse)
-            .Select(name => Path.Combine(CacheRoot, name, "SKDesk-" + name + "-x64-portable.exe")).FirstOrDefault();
+        return Directory.GetDirectories(CacheRoot).Where(folder => Version.TryParse(Path.GetFileName(folder), out version))
+            .OrderByDescending(folder => Version.Parse(Path.GetFileName(folder)))
+            .Select(folder => Path.Combine(folder, "SKDesk-" + Path.GetFileName(folder) + "-x64-portable.exe")).FirstOrDefault(File.Exists);
     }
     public static string Diagnostics() {
         StringBuilder text = new StringBuilder();

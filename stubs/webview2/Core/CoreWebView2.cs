@@ -20,18 +20,16 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, ConnectionAborted }
+    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect }
 
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
-
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder = null) { return "0.0.0.0-standin"; }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
         {
             if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
