@@ -8,7 +8,8 @@
 #include <stdint.h>
 #include <stdlib.h>
 
-void *LoadLibraryEx(const uint16_t *name, void *file, uint32_t flags)
+/* With CharSet.Unicode Mono looks for the W-suffixed name first. */
+void *LoadLibraryExW(const uint16_t *name, void *file, uint32_t flags)
 {
     char path[4096];
     size_t n = 0;
@@ -30,5 +31,3 @@ void *LoadLibraryEx(const uint16_t *name, void *file, uint32_t flags)
     return handle;
 }
 
-/* With CharSet.Unicode the runtime looks for the W-suffixed name first. */
-void *LoadLibraryExW(const uint16_t *name, void *file, uint32_t flags) { return LoadLibraryEx(name, file, flags); }
