@@ -7,13 +7,13 @@ root=$(pwd)
 
 install_missing() {
     local packages="mono-runtime libmono-system-windows-forms4.0-cil libmono-system-web-extensions4.0-cil
-        libmono-system-net-http4.0-cil libmono-system-io-compression4.0-cil libmono-system-xml-linq4.0-cil
+        libmono-system-net-http4.0-cil libmono-system-io-compression4.0-cil mono-devel
         ca-certificates-mono xvfb xauth fonts-wqy-microhei gcc libc6-dev openssl"
     local missing=""
     for package in $packages; do dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"; done
     if [ -n "$missing" ]; then
         local sudo=""; [ "$(id -u)" = 0 ] || sudo=sudo
-        $sudo apt-get update -qq && $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing
+        $sudo apt-get update -qq && $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends $missing
     fi
     command -v dotnet >/dev/null || { echo "dotnet SDK is needed to build" >&2; exit 1; }
 }
