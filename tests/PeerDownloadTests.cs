@@ -38,16 +38,14 @@ namespace SKDesk.Setup.Tests
             }
         }
 
-        bool RunOnForm(Release release, string directory, string page, Action<string> status)
+        /// <summary>Runs the steps on one STA thread with a shown form, as the window hosts PeerDownload.</summary>
+        static void OnForm(Func<Form, Task> steps)
         {
-            bool result = false; Exception failure = null;
+            Exception failure = null;
             Thread thread = new Thread(() => {
                 Form form = new Form { ShowInTaskbar = false };
                 form.Shown += async (s, e) => {
-                    try {
-                        using (PeerDownload peer = new PeerDownload(form, release, directory, status, total => { }, page))
-                            result = await peer.Run(new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
-                    } catch (Exception error) { failure = error; }
+                    try { await steps(form); } catch (Exception error) { failure = error; }
                     form.Close();
                 };
                 Application.Run(form);
@@ -55,7 +53,12 @@ namespace SKDesk.Setup.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start(); thread.Join();
             if (failure != null) throw failure;
-            return result;
+        }
+
+        static async Task<bool> Run(Form form, Release release, string directory, string page, Action<string> status)
+        {
+            using (PeerDownload peer = new PeerDownload(form, release, directory, status, total => { }, page))
+                return await peer.Run(new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
         }
 
         [Fact]
@@ -70,18 +73,21 @@ namespace SKDesk.Setup.Tests
                 new Thread(() => Serve(listener)) { IsBackground = true }.Start();
                 Release release = TestRelease.Make(Payload, "http://127.0.0.1:" + port + "/downloads/SKDesk-2.3.4-x64-portable.exe");
                 string directory = TestRelease.Temp(), page = "http://127.0.0.1:" + port + "/installer/p2p.html";
-                string shown = null;
-                Assert.True(RunOnForm(release, directory, page, text => shown = shown ?? text));
+                string shown = null, verified = Path.Combine(directory, "collaborative-verified.exe.part");
+                bool first = false, second = false; int firstRequests = 0;
+                OnForm(async form => {
+                    first = await Run(form, release, directory, page, text => shown = shown ?? text);
+                    firstRequests = chunkRequests;
+                    Assert.Equal(Payload, File.ReadAllBytes(verified));
+                    File.Delete(verified);
+                    second = await Run(form, release, directory, page, text => { });
+                });
+                Assert.True(first && second);
                 Assert.Equal("正在协同下载 · 0 个节点 + 服务器", shown);
-                string verified = Path.Combine(directory, "collaborative-verified.exe.part");
-                Assert.Equal(Payload, File.ReadAllBytes(verified));
-                Assert.Equal(3, chunkRequests);
-                Assert.Contains("Collaborative verified peerBytes=0 originBytes=" + Payload.Length, File.ReadAllText(SetupDiagnostics.LogPath));
-
-                File.Delete(verified);
-                Assert.True(RunOnForm(release, directory, page, text => { }));
+                Assert.Equal(3, firstRequests);
                 Assert.Equal(3, chunkRequests);
                 Assert.True(ReleaseVerifier.VerifyFile(verified, release));
+                Assert.Contains("Collaborative verified peerBytes=0 originBytes=" + Payload.Length, File.ReadAllText(SetupDiagnostics.LogPath));
             }
         }
     }
