@@ -26,6 +26,11 @@ namespace SKDesk.Setup.Tests
         }
 
         readonly List<string> log = new List<string>();
+        /// <summary>Each download test starts from a 1000-byte release and a part file of 400 bytes.</summary>
+        readonly byte[] payload = TestRelease.Payload(1000);
+        readonly string part = Path.Combine(TestRelease.Temp(), "client.part");
+
+        public SetupNetworkTests() { File.WriteAllBytes(part, payload.Take(400).ToArray()); }
 
         SetupNetwork Network(Handler handler)
         {
@@ -92,10 +97,7 @@ namespace SKDesk.Setup.Tests
         [Fact]
         public async Task DownloadResumesFromThePartWithARange()
         {
-            byte[] payload = TestRelease.Payload(1000);
             Release release = TestRelease.Make(payload);
-            string part = Path.Combine(TestRelease.Temp(), "client.part");
-            File.WriteAllBytes(part, payload.Take(400).ToArray());
             Handler handler = new Handler(request => Partial(payload, request.Headers.Range.Ranges.Single().From.Value, 999, 1000));
             long last = 0;
             Assert.True(await Network(handler).Download(release, part, total => last = total, CancellationToken.None));
@@ -107,8 +109,6 @@ namespace SKDesk.Setup.Tests
         [Fact]
         public async Task WholeFileAnswerRestartsThePart()
         {
-            byte[] payload = TestRelease.Payload(1000);
-            string part = Path.Combine(TestRelease.Temp(), "client.part");
             File.WriteAllBytes(part, new byte[400]);
             Handler handler = new Handler(request => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(payload) });
             await Network(handler).Download(TestRelease.Make(payload), part, null, CancellationToken.None);
@@ -118,10 +118,7 @@ namespace SKDesk.Setup.Tests
         [Fact]
         public async Task DownloadRefusesRangesAndLengthsOutsideTheRelease()
         {
-            byte[] payload = TestRelease.Payload(1000);
             Release release = TestRelease.Make(payload);
-            string part = Path.Combine(TestRelease.Temp(), "client.part");
-            File.WriteAllBytes(part, payload.Take(400).ToArray());
             Handler wrongRange = new Handler(request => Partial(payload, 300, 999, 1000));
             Assert.Equal("续传范围与签名清单不符", (await Assert.ThrowsAsync<InvalidDataException>(() => Network(wrongRange).Download(release, part, null, CancellationToken.None))).Message);
             Handler wrongLength = new Handler(request => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[999]) });
