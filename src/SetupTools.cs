@@ -74,8 +74,8 @@ public static class SetupTools
         if (Directory.Exists(CacheRoot)) {
             foreach (string file in Directory.GetFiles(CacheRoot, "*", SearchOption.AllDirectories))
                 text.AppendLine("  " + file.Substring(CacheRoot.Length + 1) + " " + new FileInfo(file).Length + " bytes");
-            text.AppendLine("Free: " + new DriveInfo(Path.GetPathRoot(CacheRoot)).AvailableFreeSpace / 1048576 + " MB");
         }
+        text.AppendLine("Free: " + new DriveInfo(Path.GetPathRoot(Path.GetFullPath(CacheRoot))).AvailableFreeSpace / 1048576 + " MB");
         text.AppendLine("Log: " + SetupDiagnostics.LogPath);
         if (File.Exists(SetupDiagnostics.LogPath)) {
             string log;

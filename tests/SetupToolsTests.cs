@@ -44,6 +44,7 @@ namespace SKDesk.Setup.Tests
             Assert.Contains("2048", text);
             Assert.Contains(SetupDiagnostics.LogPath, text);
             Assert.Contains("diagnostics marker", text);
+            Assert.Contains("Free: ", text);
         }
 
         [Fact]
