@@ -7,7 +7,7 @@ root=$(pwd)
 
 install_missing() {
     local packages="mono-runtime libmono-system-windows-forms4.0-cil libmono-system-web-extensions4.0-cil
-        libmono-system-net-http4.0-cil libmono-system-io-compression4.0-cil mono-devel
+        libmono-system-net-http4.0-cil mono-devel
         ca-certificates-mono xvfb xauth fonts-wqy-microhei gcc libc6-dev openssl"
     local missing=""
     for package in $packages; do dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"; done
